@@ -77,7 +77,7 @@ public static class Looks
     /// <summary>The looks feature's scope: only the local first player, and only while in a session.</summary>
     public static bool AppliesTo(PlayerFarming player)
     {
-        return Plugin.Settings.Role != SessionRole.None
+        return Plugin.Settings.Role != SessionRole.Off
             && player != null
             && player == PlayerFarming.Instance
             && player.playerID == 0;

@@ -119,7 +119,7 @@ namespace NebulaLamb
 
             // Background running is handled first, since it matters even with no role set, for
             // instance while a developer console is in use.
-            if (Role == SessionRole.None) return;
+            if (Role == SessionRole.Off) return;
             metrics.Tick();
 
             if (Input.GetKeyDown(KeyCode.F9))
@@ -196,7 +196,7 @@ namespace NebulaLamb
         // is in use.
         public static void KeepRunningInBackground()
         {
-            if (Plugin.Settings.Role == SessionRole.None && Plugin.Settings.DevConsolePort <= 0) return;
+            if (Plugin.Settings.Role == SessionRole.Off && Plugin.Settings.DevConsolePort <= 0) return;
             if (!Application.runInBackground) Application.runInBackground = true;
         }
 
@@ -847,7 +847,7 @@ namespace NebulaLamb
 
         void OnGUI()
         {
-            if (Role == SessionRole.None) return;
+            if (Role == SessionRole.Off) return;
 
             // What the player can do with it.
             var lines = new List<string>();
