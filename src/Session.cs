@@ -219,6 +219,8 @@ namespace NebulaLamb
                 return;
             }
             if (!client.Finished) return;
+            // Frames that arrived before the end, such as a reject's reason, are handled first.
+            ProcessInbound();
 
             string error = client.Error;
             client.Dispose();
