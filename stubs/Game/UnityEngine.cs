@@ -264,8 +264,8 @@ namespace UnityEngine
         {
             if (destroyed) return;
             foreach (Transform child in transform.children.ToList()) child.gameObject.DestroyAll();
-            foreach (Component component in components.ToList()) Remove(component);
             transform.SetParent(null, false);
+            foreach (Component component in components.ToList()) Remove(component);
             Engine.Objects.Remove(this);
             destroyed = true;
         }
