@@ -650,7 +650,7 @@ namespace UnityEngine.SceneManagement
             int old = active.handle;
             active = new Scene { handle = ++lastHandle, sceneName = sceneName };
             foreach (GameObject gameObject in Engine.Objects.ToList())
-                if (gameObject.transform.parent == null && gameObject.home.handle == old) Object.Destroy(gameObject);
+                if (!gameObject.destroyed && gameObject.transform.parent == null && gameObject.home.handle == old) Object.Destroy(gameObject);
         }
     }
 }
