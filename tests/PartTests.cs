@@ -287,13 +287,16 @@ public class MetricsTests
     public void Update_rates_count_per_real_second()
     {
         var metrics = new Metrics();
+        _ = Time.realtimeSinceStartup;
         System.Threading.Thread.Sleep(1000);
         metrics.Tick();
+        float start = Time.realtimeSinceStartup;
         for (int i = 0; i < 12; i++) metrics.StateSent();
         for (int i = 0; i < 6; i++) metrics.StateReceived();
-        System.Threading.Thread.Sleep(1050);
+        System.Threading.Thread.Sleep(1100);
+        float seconds = Time.realtimeSinceStartup - start;
         metrics.Tick();
-        Assert.InRange(metrics.StatesSentPerSecond, 10f, 11.5f);
-        Assert.InRange(metrics.StatesReceivedPerSecond, 5f, 5.75f);
+        Assert.InRange(metrics.StatesSentPerSecond, 12 / seconds * 0.98f, 12 / seconds);
+        Assert.InRange(metrics.StatesReceivedPerSecond, 6 / seconds * 0.98f, 6 / seconds);
     }
 }
