@@ -46,7 +46,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Connect_shows_a_missing_room_and_a_lost_relay_then_backs_off()
+    public void Connect_shows_a_missing_room_a_rejection_and_a_lost_relay_then_backs_off()
     {
         int port = RunningProgram.FreePort();
         using (var lonely = Game.Player("host", "", port, "Nobody"))
@@ -55,6 +55,8 @@ public class JobTests
         var relay = new Relay(port);
         using var game = Game.Player("host", "lost", port, "Ann");
         game.AskUntil(":session", "status=Hosting your world welcomed=True");
+        using (var second = Game.Player("host", "lost", port, "Bo"))
+            second.AskUntil(":session", "status=Room LOST already has a host. welcomed=False");
         relay.Dispose();
         game.AskUntil(":session", "status=Can't reach Nebula: ");
         game.WaitFor("retrying in 3s");
