@@ -168,7 +168,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object other) => other is Object o ? this == o : other == null && destroyed;
         public override int GetHashCode() => id;
-        public override string ToString() => name + " (" + GetType().FullName + ")";
     }
 
     public sealed class GameObject : Object
