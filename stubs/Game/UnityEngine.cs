@@ -150,13 +150,9 @@ namespace UnityEngine
             if (gameObject != null) gameObject.transform.root.gameObject.home = SceneManager.DontDestroyScene;
         }
 
-        /// <summary>Copies the object, its components' fields and its children under a new parent.</summary>
-        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
-        {
-            GameObject source = original as GameObject ?? ((Component)(Object)original).gameObject;
-            GameObject copy = source.Clone(parent);
-            return original is GameObject ? (T)(Object)copy : (T)(Object)copy.GetComponent(original.GetType());
-        }
+        /// <summary>Copies a game object, its components' fields and its children under a new parent.</summary>
+        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object =>
+            (T)(Object)((GameObject)(Object)original).Clone(parent);
 
         public static bool operator ==(Object a, Object b)
         {
@@ -220,7 +216,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
         public T[] GetComponents<T>() => components.OfType<T>().ToArray();
 
         public T[] GetComponentsInChildren<T>(bool includeInactive)
