@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using UnityEngine;
 
@@ -77,6 +78,13 @@ namespace NebulaLamb
                     if (line.Trim().Length == 0)
                     {
                         continue;
+                    }
+                    // A web page can make the browser connect here too, but its request starts with
+                    // an HTTP request line, which no command looks like: such a connection is
+                    // dropped before any of its lines run.
+                    if (Regex.IsMatch(line, @"^[A-Z]+ \S+ HTTP/\d"))
+                    {
+                        break;
                     }
                     var output = RunOnMainThread(line);
                     writer.Write(output);

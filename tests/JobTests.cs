@@ -121,5 +121,6 @@ public class JobTests
         game.Ask("$p.position = new Vector3(1, 2, 3)");
         Assert.Contains("(1.00, 2.00, 3.00)", game.Ask("PlayerFarming.Instance.transform.position"));
         Assert.StartsWith("error: MissingMemberException", game.Ask("PlayerFarming.Instance.nothing"));
+        Assert.Throws<IOException>(() => game.Ask("GET / HTTP/1.1"));
     }
 }
