@@ -87,12 +87,20 @@ namespace NebulaLamb
                         break;
                     }
                     var output = RunOnMainThread(line);
-                    writer.Write(output);
-                    if (!output.EndsWith("\n"))
+                    try
                     {
-                        writer.Write("\n");
+                        writer.Write(output);
+                        if (!output.EndsWith("\n"))
+                        {
+                            writer.Write("\n");
+                        }
+                        writer.Write("\u0004\n");
                     }
-                    writer.Write("\u0004\n");
+                    catch (IOException)
+                    {
+                        // The client left while its command ran, so nobody is there to answer.
+                        return;
+                    }
                 }
             }
         }

@@ -1,4 +1,7 @@
 using System.IO;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -109,7 +112,8 @@ public class JobTests
     [Fact]
     public void Developer_console_answers_commands_and_expressions()
     {
-        using var game = new Game(Game.NewFolder(), "--nebula-console-port=" + RunningProgram.FreePort());
+        int port = RunningProgram.FreePort();
+        using var game = new Game(Game.NewFolder(), "--nebula-console-port=" + port);
         game.Type("play 3");
         Assert.Contains("active: Base Biome 1", game.AskUntil(":scenes", "Base Biome 1 loaded=True roots=2"));
         Assert.Contains("Player active=True id=", game.Ask(":find Player"));
@@ -122,5 +126,13 @@ public class JobTests
         Assert.Contains("(1.00, 2.00, 3.00)", game.Ask("PlayerFarming.Instance.transform.position"));
         Assert.StartsWith("error: MissingMemberException", game.Ask("PlayerFarming.Instance.nothing"));
         Assert.Throws<IOException>(() => game.Ask("GET / HTTP/1.1"));
+
+        using (var leaving = new TcpClient("127.0.0.1", port) { LingerState = new LingerOption(true, 0) })
+        {
+            leaving.GetStream().Write(Encoding.UTF8.GetBytes("System.Threading.Thread.Sleep(300)\n"));
+            Thread.Sleep(100);
+        }
+        Thread.Sleep(500);
+        Assert.Contains("active: Base Biome 1", game.Ask(":scenes"));
     }
 }
