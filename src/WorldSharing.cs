@@ -56,8 +56,7 @@ namespace NebulaLamb
             try
             {
                 if (!Directory.Exists(SavesFolder)) return;
-                // Slot 80 is cleared too.
-                foreach (int slot in new[] { GuestSlot, 80 })
+                foreach (int slot in new[] { GuestSlot })
                 {
                     // The patterns match both the slot file and its meta file, with any extension.
                     foreach (string pattern in new[] { $"slot_{slot}.*", $"meta_{slot}.*" })

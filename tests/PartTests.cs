@@ -98,7 +98,7 @@ public class WorldDownloadTests
 public class WorldFilesTests
 {
     [Fact]
-    public void The_guest_slot_is_written_by_extension_and_deleted_with_its_meta_and_slot_80()
+    public void The_guest_slot_is_written_by_extension_and_deleted_with_its_meta_and_no_other_slot()
     {
         Directory.CreateDirectory(WorldFiles.SavesFolder);
         foreach (string name in new[] { "slot_0.json", "slot_80.json", "meta_90.json" })
@@ -114,7 +114,8 @@ public class WorldFilesTests
         WorldFiles.DeleteGuestWorld();
         string[] left = Directory.GetFiles(WorldFiles.SavesFolder).Select(Path.GetFileName).ToArray();
         Assert.Contains("slot_0.json", left);
-        Assert.DoesNotContain(left, name => name.Contains("_90.") || name.Contains("_80."));
+        Assert.Contains("slot_80.json", left);
+        Assert.DoesNotContain(left, name => name.Contains("_90."));
         Assert.Null(WorldFiles.ExistingSlotFile(90));
     }
 
