@@ -62,8 +62,9 @@ namespace NebulaLamb
         }
         public string SaveTag => Pick("save-tag", "");
         public string LastLook { get => look.Value; set => look.Value = value ?? ""; }
+        // A bare --nebula-host stands for --nebula-role=host.
         public SessionRole Role =>
-            Enum.TryParse(Pick("role", role.Value.ToString()), true, out SessionRole parsed) ? parsed : SessionRole.Off;
+            Enum.TryParse(Pick("role", Pick("host", "") == "true" ? "Host" : role.Value.ToString()), true, out SessionRole parsed) ? parsed : SessionRole.Off;
         /// <summary>
         /// An override that is not a number turns the console off (0), whatever the config file
         /// says.

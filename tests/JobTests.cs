@@ -46,6 +46,8 @@ public class JobTests
         using var plain = new Game(Configured(), "--nebula-console-port=off", "--nebula-name=Forced");
         Assert.Contains("role=Join, server=127.0.0.1:1, room=CFG-ROOM, name=Configured", plain.Output);
         Assert.DoesNotContain("Debug console listening", plain.Output);
+        using var bare = new Game(Game.NewFolder(), "--nebula-host", "--nebula-console-port=off");
+        Assert.Contains("loaded, role=Host,", bare.Output);
     }
 
     [Fact]
