@@ -349,7 +349,17 @@ public static class Evaluator
         // example an int 3 can bind to a float parameter as 3f.
         if (IsNumber(value) && (target.IsPrimitive || target == typeof(decimal)) && target != typeof(bool) && target != typeof(char))
         {
-            result = Convert.ChangeType(value, target, System.Globalization.CultureInfo.InvariantCulture);
+            try
+            {
+                result = Convert.ChangeType(value, target, System.Globalization.CultureInfo.InvariantCulture);
+            }
+            catch (OverflowException)
+            {
+                // A value outside the target's range does not convert, and an overload search goes
+                // on to the next candidate.
+                return false;
+            }
+
             return true;
         }
 
@@ -406,8 +416,11 @@ public static class Evaluator
             methods.AddRange(t.GetMethods(scope | System.Reflection.BindingFlags.DeclaredOnly).Where(method => method.Name == name));
         }
 
-        // Overloads are tried shortest-first so an optional parameter never shadows a real overload.
-        foreach (System.Reflection.MethodInfo candidate in methods.OrderBy(method => method.GetParameters().Length))
+        // Overloads are tried shortest-first so an optional parameter never shadows a real overload,
+        // and among those, the ones taking more of the arguments' own types first, so Max(2, 3) is
+        // the int overload and not the byte one.
+        foreach (System.Reflection.MethodInfo candidate in methods.OrderBy(method => method.GetParameters().Length)
+            .ThenByDescending(method => method.GetParameters().Zip(arguments, (parameter, argument) => parameter.ParameterType == argument?.GetType()).Count(same => same)))
         {
             System.Reflection.MethodInfo method = candidate;
             if (typeArguments != null)
@@ -453,6 +466,14 @@ public static class Evaluator
             if (i < arguments.Count)
             {
                 if (!TryConvert(arguments[i], parameters[i].ParameterType, out object converted))
+                {
+                    return false;
+                }
+
+                // A fraction does not bind to a whole-number parameter, so 2.5f is never rounded
+                // into an int overload that is tried before the float one.
+                if (IsNumber(converted) && !(converted is float || converted is double)
+                    && Convert.ToDouble(converted) != Convert.ToDouble(arguments[i]))
                 {
                     return false;
                 }

@@ -55,6 +55,8 @@ public class EvaluatorTests
         Assert.Equal("hidden", Evaluator.Run("Tests.Target.secret"));
         Assert.Equal(1.5f, Evaluator.Run("Tests.Target.Half(3)"));
         Assert.Equal("int 2", Evaluator.Run("Tests.Target.Describe(2)"));
+        Assert.Equal(3.5f, Evaluator.Run("System.Math.Max(3.5, 3)"));
+        Assert.Equal(3000000000L, Evaluator.Run("System.Math.Max(3000000000L, 2)"));
         Assert.Equal("x!", Evaluator.Run("Tests.Target.Describe(\"x\")"));
         Assert.Equal(4, Evaluator.Run("Tests.Target.Echo<int>(4)"));
         Assert.Equal(3, Evaluator.Run("\"abc\".Length"));
