@@ -259,15 +259,15 @@ public static class Evaluator
 
         if (owner is System.Collections.IList list)
         {
-            // Unlike the array case, the value is stored without conversion, so a typed list may
-            // throw when the value type does not match.
-            list[Convert.ToInt32(key)] = value;
+            // As in the array case, the value is converted first: for a generic list the first type
+            // argument is the element type.
+            list[Convert.ToInt32(key)] = ConvertTo(value, list.GetType().IsGenericType ? list.GetType().GetGenericArguments()[0] : typeof(object));
             return;
         }
 
         if (owner is System.Collections.IDictionary dictionary)
         {
-            dictionary[MatchKey(dictionary, key)] = value;
+            dictionary[MatchKey(dictionary, key)] = ConvertTo(value, dictionary.GetType().IsGenericType ? dictionary.GetType().GetGenericArguments()[1] : typeof(object));
             return;
         }
 

@@ -76,6 +76,9 @@ public class EvaluatorTests
         Assert.Equal("seven", Evaluator.Run("Tests.Target.Map[7]"));
         Evaluator.Run("Tests.Target.Map[8] = \"eight\"");
         Assert.Equal("eight", Target.Map[8]);
+        Evaluator.Run("Tests.Target.List[2] = 3L");
+        Evaluator.Run("Tests.Target.Map[9] = 9");
+        Assert.Equal("9", Target.Map[9]);
 
         Assert.Equal(default(Vector3), Evaluator.Run("new Vector3()"));
         Assert.Equal(typeof(Target.Inner), Evaluator.Run("typeof(Tests.Target.Inner)"));
