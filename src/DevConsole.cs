@@ -134,7 +134,8 @@ namespace NebulaLamb
                     }
                     finally
                     {
-                        done.Set();
+                        // After a timeout the console thread has given up and disposed the event.
+                        try { done.Set(); } catch (ObjectDisposedException) { }
                     }
                 });
                 if (!done.WaitOne(TimeSpan.FromSeconds(30)))
