@@ -529,7 +529,14 @@ namespace NebulaLamb
 
         void ServeWorldRequests()
         {
-            if (worldRequests.Count == 0) return;
+            if (worldRequests.Count == 0)
+            {
+                // A save begun for guests who have all left is dropped, so the next request saves
+                // afresh rather than getting the file as it was then.
+                if (savingForTransfer) SaveAndLoad.OnSaveCompleted -= OnHostSaved;
+                savingForTransfer = false;
+                return;
+            }
             // Serving a world happens in two steps over several frames. First a save starts and
             // this method returns. Later frames then wait until the save reports completion or
             // eight seconds pass, and only then read the file.
