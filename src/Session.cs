@@ -267,12 +267,12 @@ namespace NebulaLamb
             }
 
             rejectReason = null;
-            byte[] hello = new FrameBuilder(1)
-                .U16(1)
+            byte[] hello = new FrameBuilder(Wire.Hello)
+                .U16(Wire.Protocol)
                 .Text(settings.Room)
-                .U8(Role == SessionRole.Host ? (byte)1 : (byte)2)
+                .U8(Role == SessionRole.Host ? Wire.RoleHost : Wire.RoleJoin)
                 .Text(settings.PlayerName)
-                .Text("0.1.0")
+                .Text(Plugin.Version)
                 .U64(SteamIdentity.Id)
                 .Build();
 
@@ -309,17 +309,17 @@ namespace NebulaLamb
             var r = new FrameParser(body, 1);
             switch (body[0])
             {
-                case 101: // welcome
+                case Wire.Welcome:
                     OnWelcome(r);
                     break;
 
-                case 102: // reject
+                case Wire.Reject:
                     rejectReason = r.Text();
                     status = rejectReason;
                     Plugin.Log.LogWarning("Relay rejected us: " + rejectReason);
                     break;
 
-                case 103: // peer joined
+                case Wire.PeerJoined:
                 {
                     byte id = r.U8(), role = r.U8();
                     string name = r.Text();
@@ -327,13 +327,13 @@ namespace NebulaLamb
                     Notify(p.Name + " joined the cult");
                     break;
                 }
-                case 104: // peer left
+                case Wire.PeerLeft:
                 {
                     byte id = r.U8();
                     RemovePeer(id);
                     break;
                 }
-                case 107: // notice
+                case Wire.RoomClosed:
                 {
                     string text = r.Text();
                     Notify(text);
@@ -343,7 +343,7 @@ namespace NebulaLamb
                     ClearPeers();
                     break;
                 }
-                case 106: // pong
+                case Wire.Pong:
                 {
                     ulong token = r.U64();
                     if (token == pingToken)
@@ -353,12 +353,12 @@ namespace NebulaLamb
                     }
                     break;
                 }
-                case 108: // chat
+                case Wire.Notice:
                 {
                     Notify(r.Text());
                     break;
                 }
-                case 105: // game
+                case Wire.Deliver:
                 {
                     byte from = r.U8();
                     HandleGame(from, r);
@@ -430,7 +430,7 @@ namespace NebulaLamb
         {
             switch (r.U8())
             {
-                case 1: // state
+                case Wire.GameState:
                 {
                     if (peers.TryGetValue(from, out var peer))
                     {
@@ -439,20 +439,20 @@ namespace NebulaLamb
                     }
                     break;
                 }
-                case 2: // world request
+                case Wire.GameWorldRequest:
                     // A guest that asks again while its request is pending is not queued twice, so
                     // it gets one copy of the world.
                     if (Role == SessionRole.Host && !worldRequests.Contains(from)) worldRequests.Add(from);
                     break;
 
-                case 5: // no world
+                case Wire.GameWorldNotReady:
                     waitingReason = r.Text();
                     // The host could not serve us yet. Clearing the flag lets RequestWorld ask
                     // again on the next frame with no six-second wait.
                     worldRequested = false;     // ask again sooner than the usual wait
                     break;
 
-                case 3: // world begin
+                case Wire.GameWorldBegin:
                     // Only the host's first offer counts, and only before a world has started; a
                     // second bundle would overwrite the one being loaded.
                     if (Role == SessionRole.Join && !worldStarted && from == hostId)
@@ -468,7 +468,7 @@ namespace NebulaLamb
                     }
                     break;
 
-                case 4: // world chunk
+                case Wire.GameWorldChunk:
                     if (download != null && !worldStarted && from == hostId)
                     {
                         lastChunkAt = Time.unscaledTime;
@@ -490,7 +490,7 @@ namespace NebulaLamb
             nextPing = Time.unscaledTime + PingInterval;
             pingToken++;
             pingSentAt = Time.realtimeSinceStartup;
-            Send(new FrameBuilder(3).U64(pingToken).Build());
+            Send(new FrameBuilder(Wire.Ping).U64(pingToken).Build());
         }
 
         void SendState()
@@ -504,7 +504,7 @@ namespace NebulaLamb
             nextState = Time.unscaledTime + StateInterval;
 
             var me = PlayerSnapshot.Capture(PlayerFarming.Instance);
-            var frame = FrameBuilder.ToPeers(0, 1);
+            var frame = FrameBuilder.ToPeers(0, Wire.GameState);
             me.Write(frame);
             Send(frame.Build());
             metrics.StateSent();
@@ -522,7 +522,7 @@ namespace NebulaLamb
             // unsigned 16-bit field.
             ushort ping = (ushort)Mathf.Clamp(pingMs < 0 ? 0 : pingMs, 0, 0xFFFF);
             ushort fps = (ushort)Mathf.Clamp(Mathf.RoundToInt(metrics.Fps), 0, 0xFFFF);
-            Send(new FrameBuilder(4).U16(ping).U16(fps).Build());
+            Send(new FrameBuilder(Wire.Stats).U16(ping).U16(fps).Build());
         }
 
         // --- sharing the world -------------------------------------------------
@@ -547,7 +547,7 @@ namespace NebulaLamb
                 if (!InGame())
                 {
                     foreach (byte requester in worldRequests)
-                        Send(FrameBuilder.ToPeers(requester, 5)
+                        Send(FrameBuilder.ToPeers(requester, Wire.GameWorldNotReady)
                              .Text("Waiting for the host to load their world.").Build());
                     // Everybody currently asking gets the same answer and is removed; each guest
                     // re-asks on its own timer.
@@ -575,7 +575,7 @@ namespace NebulaLamb
             if (file == null)
             {
                 foreach (byte requester in worldRequests)
-                    Send(FrameBuilder.ToPeers(requester, 5)
+                    Send(FrameBuilder.ToPeers(requester, Wire.GameWorldNotReady)
                          .Text("The host's world has not been saved yet.").Build());
                 worldRequests.Clear();
                 return;
@@ -598,7 +598,7 @@ namespace NebulaLamb
             // and the last holds 6,784 bytes.
             int chunks = (bytes.Length + ChunkSize - 1) / ChunkSize;
 
-            Send(FrameBuilder.ToPeers(requester, 3)
+            Send(FrameBuilder.ToPeers(requester, Wire.GameWorldBegin)
                  .U32(transfer).U32((uint)bytes.Length).U32((uint)chunks)
                  .Text(SceneManager.GetActiveScene().name).Text(extension).Build());
 
@@ -606,7 +606,7 @@ namespace NebulaLamb
             {
                 int offset = i * ChunkSize;
                 int length = Math.Min(ChunkSize, bytes.Length - offset);
-                Send(FrameBuilder.ToPeers(requester, 4)
+                Send(FrameBuilder.ToPeers(requester, Wire.GameWorldChunk)
                      .U32(transfer).U32((uint)i).Raw(bytes, offset, length).Build());
             }
             string who = peers.TryGetValue(requester, out var other) ? other.Name : "a player";
@@ -627,7 +627,7 @@ namespace NebulaLamb
             download = null;
             worldRequested = true;
             nextWorldRequest = Time.unscaledTime + 6f;
-            Send(FrameBuilder.ToPeers(hostId, 2).Build());
+            Send(FrameBuilder.ToPeers(hostId, Wire.GameWorldRequest).Build());
         }
 
         void OnWorldReceived(WorldDownload finished)
