@@ -660,9 +660,9 @@ namespace NebulaLamb
 
             // Point the save slot at the host's copy and load it through the game's
             // own transition into the base.
-            SaveAndLoad.SAVE_SLOT = 90;
+            SaveAndLoad.SAVE_SLOT = WorldFiles.GuestSlot;
             MMTransition.Play((MMTransition.TransitionType)1, (MMTransition.Effect)0,
-                BaseScene, 3f, "", () => SaveAndLoad.Load(90));
+                BaseScene, 3f, "", () => SaveAndLoad.Load(WorldFiles.GuestSlot));
         }
 
         // --- puppets -----------------------------------------------------------
