@@ -87,7 +87,7 @@ namespace NebulaLamb
                 int size = BitConverter.ToInt32(sizeBytes, 0);
                 // Each frame starts with a 4-byte length in machine byte order, followed by the
                 // body. A length of zero or less, or over 4 MiB, ends the connection.
-                if (size <= 0 || size > 4 << 20) throw new InvalidOperationException("relay sent a bad frame length " + size);
+                if (size <= 0 || size > Wire.MaxFrame) throw new InvalidOperationException("relay sent a bad frame length " + size);
                 var body = new byte[size];
                 ReadExact(body, size);
                 // The count includes the 4-byte length prefix, so the byte totals reflect the
