@@ -56,13 +56,10 @@ namespace NebulaLamb
             try
             {
                 if (!Directory.Exists(SavesFolder)) return;
-                foreach (int slot in new[] { GuestSlot })
-                {
-                    // The patterns match both the slot file and its meta file, with any extension.
-                    foreach (string pattern in new[] { $"slot_{slot}.*", $"meta_{slot}.*" })
-                        foreach (string file in Directory.GetFiles(SavesFolder, pattern))
-                            File.Delete(file);
-                }
+                // The patterns match both the slot file and its meta file, with any extension.
+                foreach (string pattern in new[] { $"slot_{GuestSlot}.*", $"meta_{GuestSlot}.*" })
+                    foreach (string file in Directory.GetFiles(SavesFolder, pattern))
+                        File.Delete(file);
             }
             catch (Exception failure) { Plugin.Log.LogWarning($"Could not remove the guest world copy: {failure.Message}"); }
         }
