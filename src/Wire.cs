@@ -58,7 +58,7 @@ namespace NebulaLamb
             writer = new BinaryWriter(buffer);
             // This is a placeholder for the length prefix. Build() overwrites these four bytes
             // once the body size is known.
-            writer.Write((int)0);       // patched in Build()
+            writer.Write(0);       // patched in Build()
             writer.Write(kind);
         }
 
