@@ -78,8 +78,8 @@ public static class Evaluator
             // single-part name never enters the loop.
             for (int i = parts.Length - 1; i >= 1 && found == null; i--)
             {
-                string ns = string.Join(".", System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Take(parts, i)));
-                string nested = string.Join("+", System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Skip(parts, i)));
+                string ns = string.Join(".", parts.Take(i).ToArray());
+                string nested = string.Join("+", parts.Skip(i).ToArray());
                 found = FindType(ns + "+" + nested) ?? FindType("UnityEngine." + ns + "+" + nested);
             }
         }
@@ -207,8 +207,7 @@ public static class Evaluator
     {
         for (Type t = type; t != null; t = t.BaseType)
         {
-            System.Reflection.PropertyInfo property = System.Linq.Enumerable.FirstOrDefault(
-                t.GetProperties(flags | System.Reflection.BindingFlags.DeclaredOnly),
+            System.Reflection.PropertyInfo property = t.GetProperties(flags | System.Reflection.BindingFlags.DeclaredOnly).FirstOrDefault(
                 candidate => candidate.Name == name && candidate.GetIndexParameters().Length == 0);
             if (property != null)
             {
